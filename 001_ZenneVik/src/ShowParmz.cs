@@ -1,0 +1,54 @@
+using System;
+using PerlRuntime;
+
+internal class __perl {
+  public static Interpreter Interp;
+  static __perl() { Interp=new Interpreter(); }
+}
+
+namespace ZenneVik {
+
+
+public sealed class PDFBriefcase: IDisposable {
+  internal SV __SeLF;
+  internal System.Runtime.InteropServices.GCHandle __sElf;
+
+  internal PDFBriefcase(object self, __PureProxy ignored) {
+    __SeLF = (SV)self;
+    __sElf = System.Runtime.InteropServices.GCHandle.Alloc(__SeLF);
+  }
+
+  static PDFBriefcase() {
+    // Defines an empty-hash constructor only when Perl has none, so an existing one is kept.
+    __perl.Interp.eval("*ZenneVik::PDFBriefcase::new = sub {bless {} => 'ZenneVik::PDFBriefcase'} unless defined &ZenneVik::PDFBriefcase::new");
+  }
+
+#region IDisposable implementation
+
+  public void Dispose() {
+    Dispose(true);
+    System.GC.SuppressFinalize(this);
+  }
+
+  ~PDFBriefcase() {
+    Dispose(false);
+  }
+
+  public void Dispose(bool disposing) {
+    try {
+      lock(__perl.Interp){
+        // Skipped once the interpreter is gone or the object is already released; nulling __SeLF
+        // makes repeat calls do nothing.
+        if (__perl.Interp.IsAlive && __SeLF!=null) {
+          __SeLF.Dispose();
+          __sElf.Free();
+          __SeLF = null;
+        }
+      }
+    } catch {}
+  }
+
+#endregion
+
+}
+}
