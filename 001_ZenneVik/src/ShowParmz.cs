@@ -3,7 +3,7 @@ using PerlRuntime;
 
 internal class __perl {
   public static Interpreter Interp;
-  static __perl() { Interp=new Interpreter(); }
+  static __perl() { Interp=new Interpreter(ref Interp, null, false); }
 }
 
 namespace ZenneVik {

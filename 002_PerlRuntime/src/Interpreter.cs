@@ -109,7 +109,7 @@ namespace PerlRuntime
 		#endregion
 		#endregion
 
-		int perl = 0;
+		internal int perl = 0;
 		public bool IsAlive {
 			get { return perl!=0; }
 		}
