@@ -18,7 +18,8 @@ class Example
 			Array.Copy(argv, 1, args, 0, args.Length);
 			Interpreter perl = null;
 			new Interpreter(ref perl, args, false);
-			perl.eval(File.ReadAllText(argv[0]));
+			// Perl's messages name the script and its lines.
+			perl.eval("#line 1 \"" + argv[0] + "\"\n" + File.ReadAllText(argv[0]));
 
 			Exception e;
 			perl.pushmark();

@@ -10,7 +10,7 @@ sub main {
 	my $text = PerlNET::ctor('StringBuilder');
 	my $sorted = PerlNET::enumeration($list);
 	for my $i (0 .. PerlNET::array_fetchsize($sorted) - 1) {
-		PerlNET::call($text, 'Append', PerlNET::array_fetch($sorted, $i) . ' ');
+		PerlNET::call($text, 'Append', ($i ? ' ' : '') . PerlNET::array_fetch($sorted, $i));
 	}
 	print "sorted: $text\n";
 	print "length: ", PerlNET::prop_fetch($text, 'Length'), "\n";

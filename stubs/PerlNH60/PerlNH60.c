@@ -128,15 +128,16 @@ XS(XS_cb)
 	const char *ret = SvPV_nolen(ST(1)), *spec = SvPV_nolen(ST(2));
 	intptr_t a[8] = {0};
 	VARIANT v = {0};
-	double d = 0;
 	while (P[i].perl != my_perl)
 		i++;
-	for (int k = 0; spec[k] && k + 3 < items; k++)
-		a[n++] = spec[k] == 'i' ? SvIV(ST(k + 3)) : (hs[nh++] = hnew(newSVsv(ST(k + 3))));
+	for (int k = 0; spec[k]; k++) {
+		SV *arg = k + 3 < items ? ST(k + 3) : &PL_sv_undef;
+		a[n++] = spec[k] == 'i' ? SvIV(arg) : (hs[nh++] = hnew(newSVsv(arg)));
+	}
 	a[n++] = (intptr_t) &e;
 	if (*ret == 'V')
 		a[n++] = (intptr_t) &rt;
-	a[n] = *ret == 'V' ? (intptr_t) &v : *ret == 'D' ? (intptr_t) &d : (intptr_t) &v.v;
+	a[n] = *ret == 'V' ? (intptr_t) &v : (intptr_t) &v.v;
 	callback(P[i].ii, slot, a);
 	PERL_SET_CONTEXT(my_perl);
 	while (nh)
@@ -147,7 +148,7 @@ XS(XS_cb)
 	case 'V': ST(0) = fromvar(aTHX_ &v, rt); break;
 	case 'I': ST(0) = newSViv(v.v.i4); break;
 	case 'H': ST(0) = v.v.i4 ? wrap(aTHX_ v.v.i4) : newSV(0); break;
-	case 'D': ST(0) = newSVnv(d); break;
+	case 'D': ST(0) = newSVnv(v.v.r8); break;
 	case 'S': ST(0) = bstr2sv(aTHX_ v.v.p); break;
 	default: XSRETURN_EMPTY;
 	}
