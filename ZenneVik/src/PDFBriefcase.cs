@@ -10,12 +10,12 @@ namespace ZenneVik {
 
 
 public sealed class PDFBriefcase: IDisposable {
-  internal SV __SeLF;
-  internal System.Runtime.InteropServices.GCHandle __sElf;
+  internal SV __self;
+  internal System.Runtime.InteropServices.GCHandle __selfHandle;
 
   internal PDFBriefcase(object self, __PureProxy ignored) {
-    __SeLF = (SV)self;
-    __sElf = System.Runtime.InteropServices.GCHandle.Alloc(__SeLF);
+    __self = (SV)self;
+    __selfHandle = System.Runtime.InteropServices.GCHandle.Alloc(__self);
   }
 
   static PDFBriefcase() {
@@ -37,12 +37,12 @@ public sealed class PDFBriefcase: IDisposable {
   public void Dispose(bool disposing) {
     try {
       lock(__perl.Interp){
-        // Skipped once the interpreter is gone or the object is already released; nulling __SeLF
+        // Skipped once the interpreter is gone or the object is already released; nulling __self
         // makes repeat calls do nothing.
-        if (__perl.Interp.IsAlive && __SeLF!=null) {
-          __SeLF.Dispose();
-          __sElf.Free();
-          __SeLF = null;
+        if (__perl.Interp.IsAlive && __self!=null) {
+          __self.Dispose();
+          __selfHandle.Free();
+          __self = null;
         }
       }
     } catch {}
