@@ -184,7 +184,7 @@ namespace PerlRuntime
 				return null;
 
 			// An exception raised on the .NET side and passed through Perl comes back as itself.
-			object e = (object) newSV(err).ToObject();
+			object e = newSV(err).ToObject();
 			if (e is Exception)
 				return (Exception) e;
 
@@ -292,7 +292,7 @@ namespace PerlRuntime
 
 			for (int i=0; i<length; i++) {
 				object x;
-				SV v = (SV) av[i];
+				SV v = av[i];
 				if (elt.IsArray)
 					x = ToArray(elt, v.ToObject());
 				else {
@@ -610,7 +610,7 @@ namespace PerlRuntime
 					pushmark(perl);
 					pushsv(perl, x);
 					Exception e;
-					SV sv = (SV) this.callobj(false, "PerlNET::_namespaces", out e);
+					SV sv = this.callobj(false, "PerlNET::_namespaces", out e);
 					try {
 						if (e!=null)
 							throw e;
@@ -673,7 +673,7 @@ namespace PerlRuntime
 			types = new Type[av.Count];
 
 			for (int i=0; i<args.Length; i++) {
-				SV arg = (SV) av[i];
+				SV arg = av[i];
 
 				types[i] = arg.GetNullType();
 				if (types[i] == null) {
