@@ -556,10 +556,10 @@ namespace PerlRuntime
 		}
 		#endregion
 
-		public object @typeof(int x, int klass_, ref int e, ref int rt)
+		public object @typeof(int package_, int klass_, ref int e, ref int rt)
 		{
 			try {
-				return wrap(GetType(x, klass_), ref rt);
+				return wrap(GetType(package_, klass_), ref rt);
 			}
 			catch (Exception exception) {
 				e = (int) (IntPtr) GCHandle.Alloc(exception);
@@ -569,7 +569,7 @@ namespace PerlRuntime
 
 		// 'klass' is a fully qualified type name, i.e. System.IO.FileInfo
 		// package names can be used
-		Type GetType(int x, string klass)
+		Type GetType(int package_, string klass)
 		{
 			// Cache of full type names; a null entry records a name already searched for and not
 			// found, so the assembly scan is done only once per name.
@@ -591,7 +591,7 @@ namespace PerlRuntime
 
 			// The C# type wasn't passed, maybe it's a NameSpace?
 			if (klass.IndexOf('.') < 0) {
-				string package = (string) newSV(x);
+				string package = (string) newSV(package_);
 		
 				// Maybe we've found it before?
 				Hashtable types = (Hashtable) packagetypes[package];
@@ -608,7 +608,7 @@ namespace PerlRuntime
 				// on later lookups.
 				if (nss == null && !namespaces.Contains(package)) {
 					pushmark(perl);
-					pushsv(perl, x);
+					pushsv(perl, package_);
 					Exception e;
 					SV sv = this.callobj(false, "PerlNET::_namespaces", out e);
 					try {
@@ -644,9 +644,9 @@ namespace PerlRuntime
 			throw new ApplicationException("Can't locate type "+klass);
 		}
 
-		Type GetType(int x, int klass_)
+		Type GetType(int package_, int klass_)
 		{
-			return GetType(x, (string) newSV(klass_));
+			return GetType(package_, (string) newSV(klass_));
 		}
 
 		string param_list(Type [] types)
@@ -687,11 +687,11 @@ namespace PerlRuntime
 			return args;
 		}
 
-		public object ctor(int x, int klass_, int args_, ref int e, ref int rt)
+		public object ctor(int package_, int klass_, int args_, ref int e, ref int rt)
 		{
 			try {
 				string t_ = (string) newSV(klass_);
-				Type t = this.GetType(x, t_);
+				Type t = this.GetType(package_, t_);
 
 				Type [] types;
 				object [] args = objects_from_av(args_, out types);
@@ -772,10 +772,10 @@ namespace PerlRuntime
 			}
 		}
 
-		public object call_static(int x, int klass_, int method_, int args_, ref int e, ref int rt)
+		public object call_static(int package_, int klass_, int method_, int args_, ref int e, ref int rt)
 		{
 			try {
-				Type t = this.GetType(x, klass_);
+				Type t = this.GetType(package_, klass_);
 				return call(null, t, method_, args_, ref e, ref rt);
 			}
 			catch (Exception exception) {
@@ -784,10 +784,10 @@ namespace PerlRuntime
 			}
 		}
 
-		public object enum_value(int x, int klass_, int name_, ref int e, ref int rt)
+		public object enum_value(int package_, int klass_, int name_, ref int e, ref int rt)
 		{
 			try {
-				Type t = this.GetType(x, klass_);
+				Type t = this.GetType(package_, klass_);
 				string name = (string) newSV(name_);
 				return wrap(Enum.Parse(t, name), ref rt);
 			}
@@ -797,7 +797,7 @@ namespace PerlRuntime
 			}
 		}
 
-		public object call(int x, int o_, int method_, int args_, ref int e, ref int rt)
+		public object call(int package_, int o_, int method_, int args_, ref int e, ref int rt)
 		{
 			try {
 				GCHandle h = (GCHandle) (IntPtr) o_;
@@ -847,10 +847,10 @@ namespace PerlRuntime
 			}
 		}
 
-		public object prop_fetch_static(int x, int klass_, int prop_name_, ref int e, ref int rt)
+		public object prop_fetch_static(int package_, int klass_, int prop_name_, ref int e, ref int rt)
 		{
 			try {
-				Type t = this.GetType(x, klass_);
+				Type t = this.GetType(package_, klass_);
 				return prop_fetch(null, t, (string) newSV(prop_name_), ref e, ref rt);
 			}
 			catch (Exception exception) {
@@ -903,10 +903,10 @@ namespace PerlRuntime
 			}
 		}
 
-		public void prop_store_static(int x, int klass_, int prop_name_, int value_, ref int e)
+		public void prop_store_static(int package_, int klass_, int prop_name_, int value_, ref int e)
 		{
 			try {
-				Type t = this.GetType(x, klass_);
+				Type t = this.GetType(package_, klass_);
 				string prop_name = (string) newSV(prop_name_);
 				prop_store(null, t, prop_name, value_, ref e);
 			}
